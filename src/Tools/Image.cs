@@ -33,7 +33,7 @@ namespace embedconv2.Tools
             {
                 imagebinary = System.IO.File.ReadAllBytes(File.FullName);
                 imagestream = new MemoryStream(imagebinary);
-                System.Drawing.Bitmap x = new System.Drawing.Bitmap(imagestream);
+                System.Drawing.Image x = System.Drawing.Image.FromStream(imagestream);
                 x.Dispose();
                 imagestream.Dispose();
             } catch (Exception ex)

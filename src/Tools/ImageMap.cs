@@ -24,7 +24,7 @@ namespace embedconv2.Tools
             {
                 imagebinary = System.IO.File.ReadAllBytes(File.FullName);
                 imagestream = new MemoryStream(imagebinary);
-                Bitmap x = new Bitmap(imagestream);
+                System.Drawing.Image x = System.Drawing.Image.FromStream(imagestream);
                 x.Dispose();
                 imagestream.Dispose();
             }
