@@ -101,15 +101,17 @@ namespace embedconv2.Tools
                     case "-nostructdef":
                         produceStruct = false;
                         break;
-                    // Matches "-tile", not the "-tilesize" shown in the help, and likewise
-                    // "-sprite". The value words are not skipped, and non-numeric values throw
-                    // FormatException.
+                    // Matches "-tilesize" as shown in the help and the shorter "-tile", and
+                    // likewise "-spritesize" and "-sprite". The value words are not skipped, and
+                    // non-numeric values throw FormatException.
+                    case "-tilesize":
                     case "-tile":
                         tilesize = new Size(
                             Int32.Parse(Parameters[c + 1]),
                             Int32.Parse(Parameters[c + 2])
                         );
                         break;
+                    case "-spritesize":
                     case "-sprite":
                         spritesize = new Size(
                             Int32.Parse(Parameters[c + 1]),
@@ -208,7 +210,7 @@ namespace embedconv2.Tools
                                         case OutputFormat.BPP4:
                                             // The index wraps modulo 16, so palette entries 16 and
                                             // up alias lower ones in 4bpp output.
-                                            idata.Add(Program.FormatNumber((palette.FindIndex(c => c.ToArgb() == srcpixel.ToArgb())) % 16));
+                                            idata.Add(((palette.FindIndex(c => c.ToArgb() == srcpixel.ToArgb())) % 16).ToString());
                                             break;
                                         case OutputFormat.BPP8:
                                             idata.Add(Program.FormatNumber(palette.FindIndex(c => c.ToArgb() == srcpixel.ToArgb())));
@@ -353,8 +355,7 @@ namespace embedconv2.Tools
             {
 
                 // Pixels are read as pairs at even indexes. An odd pixel count makes idata[c + 1]
-                // out of range. The parse relies on decimal text, so with -hex the "0x" values
-                // throw FormatException.
+                // out of range.
                 if (format == OutputFormat.BPP4)
                 {
                     if (c % 2 == 0)
