@@ -327,7 +327,7 @@ namespace embedconv2.Tools
 
             if (format == OutputFormat.RawRGB2DArray)
             {
-                codeH.AppendLine("extern const " + datatype + " " + classname + "[][];");
+                codeH.AppendLine("extern const " + datatype + " " + classname + "[][3];");
             } else
             {
                 codeH.AppendLine("extern const " + datatype + " " + classname + "[];");
@@ -344,7 +344,7 @@ namespace embedconv2.Tools
 
             if (format == OutputFormat.RawRGB2DArray)
             {
-                codeP.AppendLine("const " + datatype + " " + classname + "[][] = {");
+                codeP.AppendLine("const " + datatype + " " + classname + "[][3] = {");
             }
             else
             {

@@ -126,7 +126,7 @@ namespace embedconv2.Tools {
       // 16.
       sc.AppendLine("#define " + varname + "_len " + c.Count.ToString());
       if (outputFormat == OutputFormat.RawRGB2DArray){
-        sc.AppendLine("extern const " + outputFormatType + " " + varname + "[][];");
+        sc.AppendLine("extern const " + outputFormatType + " " + varname + "[][3];");
       } else {
         sc.AppendLine("extern const " + outputFormatType + " " + varname + "[];");
       }
@@ -138,7 +138,7 @@ namespace embedconv2.Tools {
       sh.AppendLine("#include \"" + OutputH.Name + "\"");
       sh.AppendLine();
       if (outputFormat == OutputFormat.RawRGB2DArray){
-        sh.AppendLine("const " + outputFormatType + " " + varname + "[][] = {");
+        sh.AppendLine("const " + outputFormatType + " " + varname + "[][3] = {");
       } else {
         sh.AppendLine("const " + outputFormatType + " " + varname + "[] = {");
       }
@@ -154,8 +154,6 @@ namespace embedconv2.Tools {
         sh.Append(Program.FormatNumber(c[i].B) + ", ");
         if (outputFormat == OutputFormat.RawRGB2DArray || outputFormat == OutputFormat.ColourStruct){
           sh.Append(" },");
-        } else {
-          sh.Append(",");
         }
         // Starts a new output line after every 8th colour.
         if (i%8==7) sh.AppendLine();
