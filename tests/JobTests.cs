@@ -50,7 +50,7 @@ namespace embedconv2.Tests
         {
             Write("pal.gpl", Gpl);
             Convert("pal.gpl", "-rgb");
-            Assert.Contains("const uint8_t pal[] = {\r\n   0,   0,   0,  255,   0,   0,    0, 255,   0,    0,   0, 255, \r\n};".Replace("\r\n", System.Environment.NewLine), Read("out.c"));
+            Assert.Contains("const uint8_t pal[] = {\n   0,   0,   0,  255,   0,   0,    0, 255,   0,    0,   0, 255, \n};", Read("out.c"));
             AssertCompiles("out.c");
             Assert.Contains("extern const uint8_t pal[][3];", Convert("pal.gpl", "-rgb2d"));
             Assert.Contains("{ 255,   0,   0,  }, {   0, 255,   0,  }", Read("out.c"));
@@ -66,7 +66,7 @@ namespace embedconv2.Tests
             var header = Convert("level.tmx");
             Assert.Contains("extern const uint16_t level_ground_layer_data[];", header);
             Assert.Contains("extern const uint8_t level_top_it_s_height;", header);
-            var code = Read("out.c").Replace("\r", "");
+            var code = Read("out.c");
             Assert.Contains("const uint8_t level_ground_layer_width = 3;", code);
             Assert.Contains("level_ground_layer_data[] = {\n   0,   1,   2,\n   0,   4,   0,\n};", code);
             Assert.Contains("level_top_it_s_data[] = {\n   0,   0,   0,\n   1,   1,   1,\n};", code);
@@ -130,7 +130,7 @@ namespace embedconv2.Tests
             var header = Convert("blob.bin", "-hex", "-name", "my.blob");
             Assert.Contains("#define my_blob_len 5", header);
             Assert.Contains("extern const uint8_t my_blob[];", header);
-            Assert.Contains("const uint8_t my_blob[] = {" + System.Environment.NewLine + "   0x0048, 0x0069, 0x000A, 0x0000, 0x00FF", Read("out.c"));
+            Assert.Contains("const uint8_t my_blob[] = {\n   0x0048, 0x0069, 0x000A, 0x0000, 0x00FF\n};", Read("out.c"));
             AssertCompiles("out.c");
 
             Write("notes.txt", "some notes\n");
@@ -150,7 +150,7 @@ namespace embedconv2.Tests
             Assert.Equal("", Read("out.h"));
             Assert.Contains("name=\"map_tiles\" tilewidth=\"8\" tileheight=\"8\" tilecount=\"3\" columns=\"3\"", Read("level.tsx"));
             Assert.Contains("<image source=\"level.png\" width=\"24\" height=\"8\"/>", Read("level.tsx"));
-            var tmx = Read("level.tmx").Replace("\r", "");
+            var tmx = Read("level.tmx");
             Assert.Contains("<tileset firstgid=\"1\" source=\"level.tsx\"/>", tmx);
             Assert.Contains("<data encoding=\"csv\">\n2,3,\n3,2\n  </data>", tmx);
             using (var sheet = new Bitmap(PathOf("level.png")))
@@ -161,7 +161,7 @@ namespace embedconv2.Tests
             }
 
             Convert("map.png", "-tool", "ImageMap", "-tiled", "full", "-noempty");
-            Assert.Contains("<data encoding=\"csv\">\n1,2,\n2,1\n  </data>", Read("full.tmx").Replace("\r", ""));
+            Assert.Contains("<data encoding=\"csv\">\n1,2,\n2,1\n  </data>", Read("full.tmx"));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace embedconv2.Tests
 
         protected string Read(string Name)
         {
-            return File.ReadAllText(PathOf(Name));
+            return File.ReadAllText(PathOf(Name)).Replace("\r", "");
         }
 
         protected void Write(string Name, string Text)
