@@ -11,7 +11,7 @@ namespace embedconv2.Tests
     public class JobTests : Runner
     {
 
-        const string Gpl = "GIMP Palette\nName: test\n#\n  0   0   0\tBlack\n255   0   0\tRed\n  0 255   0\tGreen\n  0   0 255\tBlue\n";
+        const string Gpl = "GIMP Palette\nName: My test\n#\n  0   0   0\tBlack\n255   0   0\tRed\n  0 255   0\tGreen\n  0   0 255\tBlue\n";
 
         // 16x8: the left 8x8 half alternates red (x+y even) and green, the right half is blue.
         void DrawChecker()
@@ -61,7 +61,8 @@ namespace embedconv2.Tests
         public void TiledMap_LayersBecomeArraysOfIdsLessOne()
         {
             Write("level.tmx", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<map width=\"3\" height=\"2\">\n" +
-                " <layer id=\"1\" name=\"Ground Layer\" width=\"3\" height=\"2\">\n  <data encoding=\"csv\">\n1,2,3,\n0,5,1\n</data>\n </layer>\n" +
+                " <layer id=\"1\" name=\"Ground Layer\" width=\"3\" height=\"2\">\n  <properties><property name=\"solid\" value=\"1\"/></properties>\n" +
+                "  <data encoding=\"csv\">\n1,2,3,\n0,5,2147483649\n</data>\n </layer>\n" +
                 " <layer id=\"2\" name=\"top.it's\" width=\"3\" height=\"2\">\n  <data encoding=\"csv\">\n0,0,0,\n2,2,2\n</data>\n </layer>\n</map>\n");
             var header = Convert("level.tmx");
             Assert.Contains("extern const uint16_t level_ground_layer_data[];", header);
@@ -84,6 +85,9 @@ namespace embedconv2.Tests
             Assert.Equal(8, lines.Count(l => l == "0,   1,   0,   1,   0,   1,   0,   1," || l == "1,   0,   1,   0,   1,   0,   1,   0,"));
             Assert.Equal(8, lines.Count(l => l == "2,   2,   2,   2,   2,   2,   2,   2,"));
             AssertCompiles("out.c");
+
+            File.Copy(PathOf("checker.png"), PathOf("sheet"));
+            Assert.Contains("#define sheet_len 128", Convert("sheet", "-8bpp"));
         }
 
         [Fact]
@@ -105,6 +109,11 @@ namespace embedconv2.Tests
             Assert.Contains("  51,  51,  51,  51,", Read("out.c"));
             Convert("checker.png", "-4bpp", "-palette", "pal.gpl", "-swap");
             Assert.Contains("  18,  18,  18,  18,", Read("out.c"));
+
+            // 3x3 pixels: the ninth index fills a last byte on its own.
+            DrawPng("odd.png", 3, 3, (x, y) => (x + y) % 2 == 0 ? Color.Red : Color.Lime);
+            Assert.Contains("#define odd_len 5", Convert("odd.png", "-4bpp"));
+            Assert.Contains("  16,  16,  16,  16,\n   0,\n};", Read("out.c"));
         }
 
         [Fact]
@@ -138,6 +147,9 @@ namespace embedconv2.Tests
             Assert.Contains("Process: Binary Dump", run.Item2);
             Assert.Contains("#define notes_len 11", Read("out.h"));
             Assert.Equal("", Start("mono", "-in", "notes.txt", "-outc", "out.c", "-outh", "out.h", "-quiet").Item2);
+
+            Write("LICENCE", "MIT\n");
+            Assert.Contains("#define licence_len 4", Convert("LICENCE"));
         }
 
         [Fact]

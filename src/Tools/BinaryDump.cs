@@ -23,8 +23,8 @@ namespace embedconv2.Tools
 
             // The name is the file name with its extension removed and lower-cased; "Logo.BIN"
             // gives "logo". Replace strips every occurrence of the extension text, not only the
-            // trailing one.
-            string classname = Input.Name.Replace(Input.Extension, "").ToLower();
+            // trailing one. A file with no extension keeps its whole name.
+            string classname = (Input.Extension == "" ? Input.Name : Input.Name.Replace(Input.Extension, "")).ToLower();
 
             // Read Parameters
             for (int c = 0; c < Parameters.Count(); c++)

@@ -50,7 +50,7 @@ namespace embedconv2.Tools
         {
 
             // Settings
-            string classname = Input.Name.Replace(Input.Extension, "").ToLower();
+            string classname = (Input.Extension == "" ? Input.Name : Input.Name.Replace(Input.Extension, "")).ToLower();
 
             // With no format option the output is a Colour struct array.
             OutputFormat format = OutputFormat.ColourStruct;
@@ -309,8 +309,8 @@ namespace embedconv2.Tools
                 codeH.AppendLine("struct Colour;");
             }
 
-            // In 4bpp two pixels pack into one byte, so 64 pixels give _len 32.
-            codeH.AppendLine("#define " + classname + "_len " + ((idata.Count / (format == OutputFormat.BPP4 ? 2 : 1)).ToString()));
+            // In 4bpp two pixels pack into one byte, so 64 pixels give _len 32 and 9 give 5.
+            codeH.AppendLine("#define " + classname + "_len " + ((format == OutputFormat.BPP4 ? (idata.Count + 1) / 2 : idata.Count).ToString()));
             codeH.AppendLine("#define " + classname + "_width " + image.Width.ToString());
             codeH.AppendLine("#define " + classname + "_height " + image.Height.ToString());
             codeH.AppendLine("#define " + classname + "_tile_width " + tilesize.Width.ToString());
@@ -354,8 +354,8 @@ namespace embedconv2.Tools
             for (int c = 0; c < idata.Count; c++)
             {
 
-                // Pixels are read as pairs at even indexes. An odd pixel count makes idata[c + 1]
-                // out of range.
+                // Pixels are read as pairs at even indexes. With an odd pixel count the last byte
+                // is padded with index 0.
                 if (format == OutputFormat.BPP4)
                 {
                     if (c % 2 == 0)
@@ -363,7 +363,7 @@ namespace embedconv2.Tools
 
                         // create byte
                         int n1 = Int32.Parse(idata[c]);
-                        int n2 = Int32.Parse(idata[c + 1]);
+                        int n2 = c + 1 < idata.Count ? Int32.Parse(idata[c + 1]) : 0;
                         int val = 0;
 
                         if (swapbits)

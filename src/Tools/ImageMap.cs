@@ -41,7 +41,7 @@ namespace embedconv2.Tools
         {
 
             // Settings
-            string classname = Input.Name.Replace(Input.Extension, "").ToLower();
+            string classname = (Input.Extension == "" ? Input.Name : Input.Name.Replace(Input.Extension, "")).ToLower();
 
             bool generateTiled = false;
             FileInfo tilesetFile = null, tiledmapFile = null, tiledpngFile = null;

@@ -192,14 +192,14 @@ namespace embedconv2.Tools {
           if (gpfile[0] != "GIMP Palette") throw new Exception("Unsupported GIMP Palette Format");
           for (int i=1; i<gpfile.Count(); i++){
             // Tabs become spaces and runs of spaces collapse to one, so Split gives clean fields.
-            // Lines with fewer than three fields, such as "Name: x", are skipped. A longer
-            // non-numeric line throws on Int32.Parse.
+            // Lines with fewer than three fields, and header lines such as "Name: My Palette",
+            // are skipped. Another non-numeric line throws on Int32.Parse.
             gpfile[i] = gpfile[i].Replace("\t"," ").Trim();
             while (gpfile[i].Contains("  ")) gpfile[i] = gpfile[i].Replace("  "," ");
             if (!gpfile[i].StartsWith("#"))
             {
               var g = gpfile[i].Split(' ');
-              if (g.Count() < 3) continue;
+              if (g.Count() < 3 || g[0].EndsWith(":")) continue;
               c.Add(Color.FromArgb(Int32.Parse(g[0]), Int32.Parse(g[1]), Int32.Parse(g[2])));
             }
           }

@@ -70,13 +70,14 @@ namespace embedconv2.Tools {
         sh.AppendLine("const uint8_t " + varname + "_" + nodename + "_height = " + nodeheight.ToString() + ";");
         sh.AppendLine("const uint16_t " + varname + "_" + nodename + "_data[] = {");
 
-        // The first child of the layer is read as CSV tile data, and line breaks are removed
+        // The layer's data element is read as CSV tile data, and line breaks are removed
         // before splitting.
-        var nodedata = node.ChildNodes[0].InnerText.Replace("\n","").Replace("\r","");
+        var nodedata = node["data"].InnerText.Replace("\n","").Replace("\r","");
         var nodedata_ = nodedata.Split(',');
         for (int di=0; di<nodedata_.Length; di++)
         {
-          var d = Int32.Parse(nodedata_[di]);
+          // Tiled keeps the flip and rotation flags in the top four bits of an id; they are cleared.
+          var d = (int)(UInt32.Parse(nodedata_[di]) & 0x0FFFFFFF);
           // Tiled numbers tiles from 1 and uses 0 for empty. So 1 becomes 0 and 5 becomes 4, while
           // 0 stays 0, meaning empty and the first tile share 0.
           if (d > 0) d--;
