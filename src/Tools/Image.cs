@@ -393,6 +393,8 @@ namespace embedconv2.Tools
             codeP.AppendLine("};");
             codeP.AppendLine();
 
+            image.Dispose();
+
             return new OutputCode(codeP, codeH);
 
         }

@@ -103,7 +103,7 @@ namespace embedconv2.Tools
 
             byte[] imagebinary = File.ReadAllBytes(Input.FullName);
             MemoryStream imagestream = new MemoryStream(imagebinary);
-            Bitmap source = new Bitmap(Input.FullName);
+            Bitmap source = new Bitmap(imagestream);
 
             // Tile 0 is a blank tile, so empty areas of the image map to index 0.
             if (skipBlankTiles)
@@ -177,6 +177,7 @@ namespace embedconv2.Tools
 
             }
 
+            foreach (Bitmap tile in tiles) tile.Dispose();
             imagestream.Dispose();
             source.Dispose();
 
@@ -330,6 +331,8 @@ namespace embedconv2.Tools
             File.WriteAllText(tsxfile.FullName, tsx.ToString());
             File.WriteAllText(tmxfile.FullName, tmx.ToString());
             tiledImage.Save(tpngfile.FullName, System.Drawing.Imaging.ImageFormat.Png);
+            g.Dispose();
+            tiledImage.Dispose();
 
         }
 
