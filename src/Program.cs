@@ -24,7 +24,7 @@ namespace embedconv2
 
             FileInfo outputCfile = null;
             FileInfo outputHfile = null;
-            FileInfo outputInputfile = null;
+            FileInfo inputfile = null;
 
             bool wait = false;
             bool help = false;
@@ -43,7 +43,7 @@ namespace embedconv2
                         c++;
                         break;
                     case "-in":
-                        outputInputfile = new FileInfo(args[c + 1]);
+                        inputfile = new FileInfo(args[c + 1]);
                         c++;
                         break;
                     case "-outc":
@@ -76,7 +76,7 @@ namespace embedconv2
 
             // All three paths are required and the input must exist; otherwise only the help text
             // is shown.
-            if (outputCfile == null || outputHfile == null || outputInputfile == null || !outputInputfile.Exists)
+            if (outputCfile == null || outputHfile == null || inputfile == null || !inputfile.Exists)
             {
                 help = true;
             }
@@ -89,7 +89,7 @@ namespace embedconv2
 
             Log("Embedded Converter v2");
             Log("");
-            Log("Input File    : " + outputInputfile.FullName);
+            Log("Input File    : " + inputfile.FullName);
             Log("Output C File : " + outputCfile.FullName);
             Log("Output H File : " + outputHfile.FullName);
             if (!String.IsNullOrEmpty(tool)) Log("Specific Tool : " + tool);
@@ -102,7 +102,7 @@ namespace embedconv2
                 // A tool runs only if it accepts the file. With no -tool it is the first accepting
                 // tool in _toollist; otherwise the name must match ToolName() or the class name,
                 // case-insensitively.
-                if (currenttool.HandleFile(outputInputfile) && (
+                if (currenttool.HandleFile(inputfile) && (
                     (tool == "" || (currenttool.ToolName().ToLower() == tool.ToLower())) ||
                     (currenttool.GetType().Name.ToLower() == tool.ToLower())
                     ))
@@ -111,7 +111,7 @@ namespace embedconv2
                     Log("Process: " + currenttool.ToolName());
                     // The header is written before the C file. ImageMap returns empty builders, so
                     // both files are still created, but empty.
-                    OutputCode outcode = currenttool.ProcessFile(outputInputfile, outputCfile, outputHfile, parameters);
+                    OutputCode outcode = currenttool.ProcessFile(inputfile, outputCfile, outputHfile, parameters);
                     File.WriteAllText(outputHfile.FullName, outcode.HFile.ToString());
                     File.WriteAllText(outputCfile.FullName, outcode.CFile.ToString());
                     // Only the first match runs, so the order of _toollist decides which tool
