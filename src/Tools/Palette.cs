@@ -73,97 +73,97 @@ namespace embedconv2.Tools {
 
       Program.Log("  Read "+c.Count().ToString()+" Colours");
 
-      var sc = new System.Text.StringBuilder();
       var sh = new System.Text.StringBuilder();
+      var sc = new System.Text.StringBuilder();
 
       // The shared colour.h is written only for the struct format with its default include name.
       // It goes into the header's directory and is overwritten on every run.
       if (outputFormat == OutputFormat.ColourStruct && outputFormatStructDef && structDefInclude == "colour.h")
       {
-        sc.AppendLine();
-        sc.AppendLine("#pragma once");
-        sc.AppendLine();
-        sc.AppendLine("#include <stddef.h>");
-        sc.AppendLine("#include <stdint.h>");
-        sc.AppendLine();
-        sc.AppendLine("#ifdef __cplusplus");
-        sc.AppendLine("extern \"C\" {");
-        sc.AppendLine("#endif");
-        sc.AppendLine();
-        sc.AppendLine("typedef struct Colour {");
-        sc.AppendLine("  uint8_t R;");
-        sc.AppendLine("  uint8_t G;");
-        sc.AppendLine("  uint8_t B;");
-        sc.AppendLine("} Colour;");
-        sc.AppendLine();
-        sc.AppendLine("#ifdef __cplusplus");
-        sc.AppendLine("}");
-        sc.AppendLine("#endif");
+        sh.AppendLine();
+        sh.AppendLine("#pragma once");
+        sh.AppendLine();
+        sh.AppendLine("#include <stddef.h>");
+        sh.AppendLine("#include <stdint.h>");
+        sh.AppendLine();
+        sh.AppendLine("#ifdef __cplusplus");
+        sh.AppendLine("extern \"C\" {");
+        sh.AppendLine("#endif");
+        sh.AppendLine();
+        sh.AppendLine("typedef struct Colour {");
+        sh.AppendLine("  uint8_t R;");
+        sh.AppendLine("  uint8_t G;");
+        sh.AppendLine("  uint8_t B;");
+        sh.AppendLine("} Colour;");
+        sh.AppendLine();
+        sh.AppendLine("#ifdef __cplusplus");
+        sh.AppendLine("}");
+        sh.AppendLine("#endif");
 
-        File.WriteAllText(Path.Combine(OutputH.Directory.FullName, "colour.h"), sc.ToString());
+        File.WriteAllText(Path.Combine(OutputH.Directory.FullName, "colour.h"), sh.ToString());
 
         // Starts a new builder so the colour.h text is not repeated in the palette header.
-        sc = new System.Text.StringBuilder();
+        sh = new System.Text.StringBuilder();
       }
 
-      sc.AppendLine();
-      sc.AppendLine("#pragma once");
-      sc.AppendLine();
-      sc.AppendLine("#include <stddef.h>");
-      sc.AppendLine("#include <stdint.h>");
-      if (outputFormat == OutputFormat.ColourStruct) sc.AppendLine("#include \"" + structDefInclude + "\"");
-      sc.AppendLine();
-      sc.AppendLine("#ifdef __cplusplus");
-      sc.AppendLine("extern \"C\" {");
-      sc.AppendLine("#endif");
-      sc.AppendLine();
+      sh.AppendLine();
+      sh.AppendLine("#pragma once");
+      sh.AppendLine();
+      sh.AppendLine("#include <stddef.h>");
+      sh.AppendLine("#include <stdint.h>");
+      if (outputFormat == OutputFormat.ColourStruct) sh.AppendLine("#include \"" + structDefInclude + "\"");
+      sh.AppendLine();
+      sh.AppendLine("#ifdef __cplusplus");
+      sh.AppendLine("extern \"C\" {");
+      sh.AppendLine("#endif");
+      sh.AppendLine();
       // With -nostructdef no definition is written, so only a forward declaration is given.
       if (outputFormat == OutputFormat.ColourStruct && !outputFormatStructDef)
       {
-        sc.AppendLine("struct Colour;");
+        sh.AppendLine("struct Colour;");
       }
       // _len counts colours, not array elements. With -rgb, 16 colours give 48 bytes but _len is
       // 16.
-      sc.AppendLine("#define " + varname + "_len " + c.Count.ToString());
+      sh.AppendLine("#define " + varname + "_len " + c.Count.ToString());
       if (outputFormat == OutputFormat.RawRGB2DArray){
-        sc.AppendLine("extern const " + outputFormatType + " " + varname + "[][3];");
+        sh.AppendLine("extern const " + outputFormatType + " " + varname + "[][3];");
       } else {
-        sc.AppendLine("extern const " + outputFormatType + " " + varname + "[];");
+        sh.AppendLine("extern const " + outputFormatType + " " + varname + "[];");
       }
+      sh.AppendLine();
+      sh.AppendLine("#ifdef __cplusplus");
+      sh.AppendLine("}");
+      sh.AppendLine("#endif");
       sc.AppendLine();
-      sc.AppendLine("#ifdef __cplusplus");
-      sc.AppendLine("}");
-      sc.AppendLine("#endif");
-      sh.AppendLine();
-      sh.AppendLine("#include \"" + OutputH.Name + "\"");
-      sh.AppendLine();
+      sc.AppendLine("#include \"" + OutputH.Name + "\"");
+      sc.AppendLine();
       if (outputFormat == OutputFormat.RawRGB2DArray){
-        sh.AppendLine("const " + outputFormatType + " " + varname + "[][3] = {");
+        sc.AppendLine("const " + outputFormatType + " " + varname + "[][3] = {");
       } else {
-        sh.AppendLine("const " + outputFormatType + " " + varname + "[] = {");
+        sc.AppendLine("const " + outputFormatType + " " + varname + "[] = {");
       }
 
       for (int i=0; i<c.Count; i++){
         if (outputFormat == OutputFormat.RawRGB2DArray || outputFormat == OutputFormat.ColourStruct){
-          sh.Append(" { ");
+          sc.Append(" { ");
         } else {
-          sh.Append(" ");
+          sc.Append(" ");
         }
-        sh.Append(Program.FormatNumber(c[i].R) + ", ");
-        sh.Append(Program.FormatNumber(c[i].G) + ", ");
-        sh.Append(Program.FormatNumber(c[i].B) + ", ");
+        sc.Append(Program.FormatNumber(c[i].R) + ", ");
+        sc.Append(Program.FormatNumber(c[i].G) + ", ");
+        sc.Append(Program.FormatNumber(c[i].B) + ", ");
         if (outputFormat == OutputFormat.RawRGB2DArray || outputFormat == OutputFormat.ColourStruct){
-          sh.Append(" },");
+          sc.Append(" },");
         }
         // Starts a new output line after every 8th colour.
-        if (i%8==7) sh.AppendLine();
+        if (i%8==7) sc.AppendLine();
       }
 
-      sh.AppendLine();
-      sh.AppendLine("};");
-      sh.AppendLine();
+      sc.AppendLine();
+      sc.AppendLine("};");
+      sc.AppendLine();
 
-      return new OutputCode(sh,sc);
+      return new OutputCode(sc,sh);
     }
 
     public string ToolName(){

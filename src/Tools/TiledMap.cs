@@ -25,27 +25,27 @@ namespace embedconv2.Tools {
 
       varname = varname.Replace(".","_");
 
-      var sc = new System.Text.StringBuilder();
       var sh = new System.Text.StringBuilder();
+      var sc = new System.Text.StringBuilder();
 
       var doc = new XmlDocument();
       // With no resolver, external DTDs and entities are never fetched while loading.
       doc.XmlResolver = null;
       doc.Load(Input.FullName);
 
-      sc.AppendLine();
-      sc.AppendLine("#pragma once");
-      sc.AppendLine();
-      sc.AppendLine("#include <stddef.h>");
-      sc.AppendLine("#include <stdint.h>");
-      sc.AppendLine();
-      sc.AppendLine("#ifdef __cplusplus");
-      sc.AppendLine("extern \"C\" {");
-      sc.AppendLine("#endif");
-      sc.AppendLine();
       sh.AppendLine();
-      sh.AppendLine("#include \"" + OutputH.Name + "\"");
+      sh.AppendLine("#pragma once");
       sh.AppendLine();
+      sh.AppendLine("#include <stddef.h>");
+      sh.AppendLine("#include <stdint.h>");
+      sh.AppendLine();
+      sh.AppendLine("#ifdef __cplusplus");
+      sh.AppendLine("extern \"C\" {");
+      sh.AppendLine("#endif");
+      sh.AppendLine();
+      sc.AppendLine();
+      sc.AppendLine("#include \"" + OutputH.Name + "\"");
+      sc.AppendLine();
 
       // The last top-level node is taken as the map element, which skips a leading XML
       // declaration.
@@ -61,14 +61,14 @@ namespace embedconv2.Tools {
         var nodewidth = Int32.Parse(node.Attributes["width"].Value.ToString());
         var nodeheight = Int32.Parse(node.Attributes["height"].Value.ToString());
 
-        sc.AppendLine("extern const uint8_t " + varname + "_" + nodename + "_width;");
-        sc.AppendLine("extern const uint8_t " + varname + "_" + nodename + "_height;");
-        sc.AppendLine("extern const uint16_t " + varname + "_" + nodename + "_data[];");
-        sc.AppendLine();
+        sh.AppendLine("extern const uint8_t " + varname + "_" + nodename + "_width;");
+        sh.AppendLine("extern const uint8_t " + varname + "_" + nodename + "_height;");
+        sh.AppendLine("extern const uint16_t " + varname + "_" + nodename + "_data[];");
+        sh.AppendLine();
 
-        sh.AppendLine("const uint8_t " + varname + "_" + nodename + "_width = " + nodewidth.ToString() + ";");
-        sh.AppendLine("const uint8_t " + varname + "_" + nodename + "_height = " + nodeheight.ToString() + ";");
-        sh.AppendLine("const uint16_t " + varname + "_" + nodename + "_data[] = {");
+        sc.AppendLine("const uint8_t " + varname + "_" + nodename + "_width = " + nodewidth.ToString() + ";");
+        sc.AppendLine("const uint8_t " + varname + "_" + nodename + "_height = " + nodeheight.ToString() + ";");
+        sc.AppendLine("const uint16_t " + varname + "_" + nodename + "_data[] = {");
 
         // The layer's data element is read as CSV tile data, and line breaks are removed
         // before splitting.
@@ -81,23 +81,23 @@ namespace embedconv2.Tools {
           // Tiled numbers tiles from 1 and uses 0 for empty. So 1 becomes 0 and 5 becomes 4, while
           // 0 stays 0, meaning empty and the first tile share 0.
           if (d > 0) d--;
-          sh.AppendFormat(" {0},", Program.FormatNumber(d));
+          sc.AppendFormat(" {0},", Program.FormatNumber(d));
           // Ends a C line after each map row of nodewidth entries.
           if (di%nodewidth==nodewidth-1)
           {
-            sh.AppendLine();
+            sc.AppendLine();
           }
         }
-        sh.AppendLine("};");
-        sh.AppendLine();
+        sc.AppendLine("};");
+        sc.AppendLine();
       }
 
-      sc.AppendLine();
-      sc.AppendLine("#ifdef __cplusplus");
-      sc.AppendLine("}");
-      sc.AppendLine("#endif");
+      sh.AppendLine();
+      sh.AppendLine("#ifdef __cplusplus");
+      sh.AppendLine("}");
+      sh.AppendLine("#endif");
 
-      return new OutputCode(sh,sc);
+      return new OutputCode(sc,sh);
     }
 
     public string ToolName(){
