@@ -73,11 +73,11 @@ namespace embedconv2.Tools {
         // The layer's data element is read as CSV tile data, and line breaks are removed
         // before splitting.
         var nodedata = node["data"].InnerText.Replace("\n","").Replace("\r","");
-        var nodedata_ = nodedata.Split(',');
-        for (int di=0; di<nodedata_.Length; di++)
+        var tileids = nodedata.Split(',');
+        for (int di=0; di<tileids.Length; di++)
         {
           // Tiled keeps the flip and rotation flags in the top four bits of an id; they are cleared.
-          var d = (int)(UInt32.Parse(nodedata_[di]) & 0x0FFFFFFF);
+          var d = (int)(UInt32.Parse(tileids[di]) & 0x0FFFFFFF);
           // Tiled numbers tiles from 1 and uses 0 for empty. So 1 becomes 0 and 5 becomes 4, while
           // 0 stays 0, meaning empty and the first tile share 0.
           if (d > 0) d--;
