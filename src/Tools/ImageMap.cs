@@ -46,7 +46,7 @@ namespace embedconv2.Tools
             bool generateTiled = false;
             FileInfo tilesetFile = null, tiledmapFile = null, tiledpngFile = null;
             List<Color> palette = null;
-            bool useplain = false;
+            bool paletteset = false;
             bool skipBlankTiles = true;
             // The default tile size is 8x8 pixels.
             Size tilesize = new Size(8, 8);
@@ -85,7 +85,7 @@ namespace embedconv2.Tools
                         palette = Palette.ReadPaletteFile(new FileInfo(Parameters[c + 1]));
                         // The given palette is only used for the blank tile and background colour;
                         // it is not used to check pixels.
-                        useplain = true;
+                        paletteset = true;
                         break;
                     case "-noempty":
                         skipBlankTiles = false;
@@ -110,7 +110,7 @@ namespace embedconv2.Tools
             {
                 Bitmap blankTile = new Bitmap(tilesize.Width, tilesize.Height);
                 Color blankColour = Color.FromArgb(0, 0, 0, 0);
-                if (useplain)
+                if (paletteset)
                 {
                     // The transparent colour is appended at the end, yet blankColour takes
                     // palette[0], so the blank tile uses the palette's first entry.
@@ -267,7 +267,7 @@ namespace embedconv2.Tools
         {
             // sort out tile stuff
             int tilecolumns = Math.Min(tiles.Count, 16);
-            int tilerows = (int)Math.Ceiling((double)(tiles.Count / 16f));
+            int tilerows = (int)Math.Ceiling(tiles.Count / 16f);
 
             // xml output
             StringBuilder tsx = new StringBuilder();
