@@ -36,7 +36,7 @@ namespace embedconv2.Tools
                 System.Drawing.Image x = System.Drawing.Image.FromStream(imagestream);
                 x.Dispose();
                 imagestream.Dispose();
-            } catch (Exception ex)
+            } catch (Exception)
             {
                 if (imagestream != null) imagestream.Dispose();
                 return false;

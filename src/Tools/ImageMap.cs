@@ -28,7 +28,7 @@ namespace embedconv2.Tools
                 x.Dispose();
                 imagestream.Dispose();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (imagestream != null) imagestream.Dispose();
                 return false;
